@@ -9,7 +9,7 @@ using System.Text;
 public static class PatchCore
 {
     public const string PayloadName = "zzzz_BackboneStories_ChineseFull_P.pak";
-    public const string PayloadHash = "c0bf9c5011ca02fad501ef93e76450d01df89466c07b98646cba54ecc8b5af8d";
+    public const string PayloadHash = "17a0a4b6aa4cb7beabdc84ac88f618e5364cb7c8cb5c829b4c2cc74c56eefab7";
     public const string EnglishHash = "8fb5c6cada21ad767d85fd4b86259424f6e955bf8b8e2f2e379241afb9aa54af";
     public const string ChineseHash = "7daa0ac940e56b4c7b853b5b4942d97c6309944f7f64eba0e11bf99ac940e675";
     public static readonly string[] OldNames = new[]
