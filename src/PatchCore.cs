@@ -66,15 +66,16 @@ public static class PatchCore
         if (fixture) return;
         if (!File.Exists(Combine(root, "BackboneStories/Binaries/Win64/BackboneStories-Win64-Shipping.exe")))
             throw new Exception("目录不完整：未找到游戏程序。");
-        // Only a running game process stops the operation. Processes whose name cannot be read are
-        // skipped by the empty catch.
+        // Only a running game process stops the operation. Processes whose name cannot be read, or
+        // that exit during the scan, are skipped.
         foreach (var pr in Process.GetProcesses())
         {
             try
             {
                 using (pr)
                 {
-                    string n = pr.ProcessName;
+                    string n;
+                    try { n = pr.ProcessName; } catch (InvalidOperationException) { continue; }
                     if (n.StartsWith("BackboneStories", StringComparison.OrdinalIgnoreCase))
                         throw new InvalidOperationException("请保存进度并完全退出游戏，再安装或卸载汉化。");
                 }

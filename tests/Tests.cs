@@ -120,6 +120,11 @@ public class Tests : IDisposable
         }
         string hash = PatchCore.Hash(Path.Combine(PatchCore.Paks(root), "BackboneStories-Windows.pak"));
         Assert.EndsWith(hash, Assert.Throws<Exception>(() => PatchCore.ValidateGame(root, false)).Message);
+        bool done = false; // other processes exiting during the scan are not the game
+        var churn = new System.Threading.Thread(() => { while (!done) using (var p = Process.Start("/bin/true")) p.WaitForExit(); });
+        churn.Start();
+        try { for (int i = 0; i < 20; i++) Assert.EndsWith(hash, Assert.Throws<Exception>(() => PatchCore.ValidateGame(root, false)).Message); }
+        finally { done = true; churn.Join(); }
     }
 
     [Fact]
