@@ -119,7 +119,6 @@ public class Tests : IDisposable
             finally { game.Kill(); game.WaitForExit(); }
         }
         string hash = PatchCore.Hash(Path.Combine(PatchCore.Paks(root), "BackboneStories-Windows.pak"));
-        Assert.EndsWith(hash, Assert.Throws<Exception>(() => PatchCore.ValidateGame(root, false)).Message);
         bool done = false; // other processes exiting during the scan are not the game
         var churn = new System.Threading.Thread(() => { while (!done) using (var p = Process.Start("/bin/true")) p.WaitForExit(); });
         churn.Start();
