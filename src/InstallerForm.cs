@@ -53,20 +53,19 @@ public class InstallerForm : Form {
         return "";
     }
     async Task Run(bool remove) {
-        Action<string> report=null;
         string p=folder.Text;
         if (string.IsNullOrWhiteSpace(p)){MessageBox.Show(this,"请先选择游戏安装目录。");return;}
         // All inputs are disabled during the run and re-enabled in finally, even when it fails.
-        busy=true; bool on=false; folder.Enabled=browse.Enabled=uninstall.Enabled=install.Enabled=on; progress.Style=ProgressBarStyle.Marquee;
+        busy=true; folder.Enabled=browse.Enabled=uninstall.Enabled=install.Enabled=false; progress.Style=ProgressBarStyle.Marquee;
         // Status updates come from the worker thread and are marshalled to the UI thread with
         // BeginInvoke.
-        report=t=>BeginInvoke((Action)(()=>status.Text=t));
+        Action<string> report=t=>BeginInvoke((Action)(()=>status.Text=t));
         // The mutex is named after a hash of the lower-cased full path, so two installer windows
         // cannot work on the same folder at once. Hashing keeps the path's separators out of the
         // kernel object name. WaitOne(0) fails immediately instead of queuing.
         try { await Task.Run(()=>{ using (var g=new System.Threading.Mutex(false,@"Local\DrObtelioTailsChinese-"+PatchCore.HashText(Path.GetFullPath(p).ToLowerInvariant()))){ if(!g.WaitOne(0)) throw new Exception("此目录已有安装操作正在执行，请稍后再试。"); try{ if(remove) PatchCore.Uninstall(p,report,false); else PatchCore.Install(p,report,false);}finally{g.ReleaseMutex();} } }); }
         catch(Exception ex){ status.Text=ex.Message; MessageBox.Show(this,ex.Message,"未完成",MessageBoxButtons.OK,MessageBoxIcon.Information); }
-        finally { busy=false; on=true; folder.Enabled=browse.Enabled=uninstall.Enabled=install.Enabled=on; progress.Style=ProgressBarStyle.Blocks; }
+        finally { busy=false; folder.Enabled=browse.Enabled=uninstall.Enabled=install.Enabled=true; progress.Style=ProgressBarStyle.Blocks; }
     }
     [STAThread] public static void Main(){Application.EnableVisualStyles();Application.SetCompatibleTextRenderingDefault(false);Application.Run(new InstallerForm());}
 }
